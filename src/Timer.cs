@@ -40,6 +40,7 @@ using BELVADEX.Caller.Framework.Jobs;
 using BELVADEX.Caller.Framework.Utils;
 using FastJSON;
 using Top.Api.Domain;
+using ProcessorEllevelSync;
 
 namespace ProcessorTaolifeSync
 {
@@ -112,14 +113,14 @@ namespace ProcessorTaolifeSync
                 { "SUCCESS", "退款完成" }
             };
             String[] Statuss = { "WAIT_SELLER_AGREE", "CLOSED", "SUCCESS"};
-            var logPath = System.AppDomain.CurrentDomain.BaseDirectory + "\\log";
+            var logPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "log");
             if (!Directory.Exists(logPath))
             {
                 Directory.CreateDirectory(logPath);
 
             }
             StreamWriter sw;
-            String logFile = logPath + "\\" + DateTime.Today.ToString("yyyyMMdd") + ".txt";
+            String logFile = Path.Combine(logPath, DateTime.Today.ToString("yyyyMMdd") + ".txt");
             if (!File.Exists(logFile))
             {
                 //创建log文件 
@@ -486,7 +487,7 @@ namespace ProcessorTaolifeSync
                 OrderStatus = refund.OrderStatus,
                 OuterId = refund.OuterId,
                 Price = refund.Price,
-                Payment = refund.Price,
+                Payment = refund.Payment,
                 RefundId = refund.RefundId,
                 Reason = refund.Reason,
                 RefundFee = refund.RefundFee,

@@ -7,7 +7,7 @@ namespace ProcessorEllevelSync
         public const string ServerUrl = "http://gw.api.taobao.com/router/rest";
         public const string AppKey = "YOUR_APP_KEY";
         public const string Secret = "YOUR_APP_SECRET";
-        public const string Session = "YOUR_SESSION_KEY";
+        public const string SessionKey = "YOUR_SESSION_KEY";
         public const string StoreId = "YOUR_STORE_ID";
 
         public DefaultTopClient Client { get; }
