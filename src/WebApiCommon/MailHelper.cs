@@ -14,7 +14,7 @@ namespace WebApiCommon
         /// </summary>
         public static void Send(string from, string password, string smtpHost, string[] to, string subject, string body)
         {
-            using (var smtp = new SmtpClient(smtpHost) { Credentials = new NetworkCredential(from, password), EnableSsl = true })
+            using (var smtp = new SmtpClient(smtpHost) { Credentials = new NetworkCredential(from, password) })
             using (var mail = new MailMessage { From = new MailAddress(from), Subject = subject, Body = body, SubjectEncoding = Encoding.UTF8, BodyEncoding = Encoding.UTF8 })
             {
                 var pickup = ConfigurationManager.AppSettings["MailPickupFolder"];
