@@ -1412,7 +1412,7 @@ WHERE   Code IN ( SELECT DISTINCT
                                 {
                                     var paidInLocal = taolifeOrderRepository.All.Where(
                                         o => (o.order_action_type == 2 || o.order_action_type == 3) && o.order_status_modified_time >= DateTime.Today).Select
-                                        (o => o.taobao_order_id.ToString());
+                                        (o => o.taobao_order_id).AsEnumerable().Select(o => o.ToString());
                                     // This sequence is re-enumerated by Any, by the foreach and by
                                     // Count below. Each enumeration can query the database again,
                                     // so the logged total may differ from the set that was
