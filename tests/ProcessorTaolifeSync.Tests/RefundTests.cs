@@ -39,12 +39,12 @@ namespace ProcessorTaolifeSync.Tests
                 World.StartJobServer();
                 ServiceOrder(world, 5101);
                 ServiceOrder(world, 5102);
-                world.MarketplaceRefund(Refund(5101, 91011, "50.00"), 91011);
+                world.MarketplaceRefund(new { Tid = 5101, RefundId = 91011, RefundFee = "50.00", Status = "WAIT_SELLER_AGREE", Modified = Now, Price = "120.00", Payment = "100.00" }, 91011);
                 world.MarketplaceRefund(Refund(5102, 91021, "35.50"), 91021);
 
                 new Timer().GetRefunds("WAIT_SELLER_AGREE");
 
-                Assert.Equal(1, world.Count("TaolifeRefundOrders", "Tid = 5101 AND RefundId = 91011 AND RefundFee = '50.00' AND Status = 'WAIT_SELLER_AGREE'"));
+                Assert.Equal(1, world.Count("TaolifeRefundOrders", "Tid = 5101 AND RefundId = 91011 AND RefundFee = '50.00' AND Status = 'WAIT_SELLER_AGREE' AND Price = '120.00' AND Payment = '100.00'"));
                 Assert.Equal(1, world.Count("TaolifeRefundOrders", "Tid = 5102 AND RefundId = 91021 AND RefundFee = '35.50'"));
                 Assert.True(World.WaitFor(() => Forms(world, 5101) == "91011:50.0:0" && Forms(world, 5102) == "91021:35.5:0"));
             }
