@@ -45,16 +45,7 @@ namespace Top.Api
         public T Execute<T>(ITopRequest<T> request, string session) where T : TopResponse
         {
             string folder = StubFiles.Folder("MarketplaceFolder", "marketplace");
-            T response;
-            try
-            {
-                response = (T)Answer(request, folder);
-            }
-            catch (Exception e) when (e is IOException || e is JsonException || e is UnauthorizedAccessException)
-            {
-                response = Activator.CreateInstance<T>();
-                Fail(response, "isp.stub-error", e.Message);
-            }
+            T response = (T)Answer(request, folder);
 
             string json = JsonConvert.SerializeObject(request, new JsonSerializerSettings
             {
@@ -102,10 +93,6 @@ namespace Top.Api
         private static LocalOrderInfoResponse OrderInfo(LocalOrderInfoRequest request, string folder)
         {
             var response = new LocalOrderInfoResponse();
-            if (request.MainOrderId == null)
-            {
-                return Fail(response, "isv.missing-parameter", "MainOrderId is required");
-            }
             string path = OrderPath(folder, request.MainOrderId);
             lock (OrderLock)
             {
@@ -122,10 +109,6 @@ namespace Top.Api
         private static LocalOrderSellerresponseResponse SellerResponse(LocalOrderSellerresponseRequest request, string folder)
         {
             var response = new LocalOrderSellerresponseResponse();
-            if (request.TaobaoOrderId == null)
-            {
-                return Fail(response, "isv.missing-parameter", "TaobaoOrderId is required");
-            }
             string path = OrderPath(folder, request.TaobaoOrderId);
             lock (OrderLock)
             {
@@ -199,21 +182,15 @@ namespace Top.Api
                     && (request.EndModified == null || modified <= request.EndModified);
             }).ToList();
 
-            long pageNo = Math.Max(1, request.PageNo ?? 1);
-            long pageSize = Math.Max(1, request.PageSize ?? 40);
-            long skip = (pageNo - 1) * pageSize;
-            var response = new RefundsReceiveGetResponse
+            int pageSize = (int)(request.PageSize ?? 40);
+            int skip = (int)((request.PageNo ?? 1) - 1) * pageSize;
+            var refunds = matching.Skip(skip).Take(pageSize).ToList();
+            return new RefundsReceiveGetResponse
             {
-                Refunds = matching.Skip((int)Math.Min(skip, int.MaxValue)).Take((int)Math.Min(pageSize, int.MaxValue)).ToList(),
-                HasNext = skip + pageSize < matching.Count
+                Refunds = refunds,
+                HasNext = skip + pageSize < matching.Count,
+                Body = JsonConvert.SerializeObject(refunds)
             };
-            response.Body = JsonConvert.SerializeObject(new
-            {
-                refunds = response.Refunds,
-                has_next = response.HasNext,
-                total_results = matching.Count
-            });
-            return response;
         }
 
         private static RefundGetResponse OneRefund(RefundGetRequest request, string folder)

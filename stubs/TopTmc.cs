@@ -127,17 +127,7 @@ namespace Top.Tmc
                 return;
             }
             // Each message runs on a pool task of its own: a handler may sleep for minutes.
-            System.Threading.Tasks.Task.Run(() =>
-            {
-                try
-                {
-                    handler(this, args);
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("TmcClient: a message handler failed: " + e);
-                }
-            });
+            System.Threading.Tasks.Task.Run(() => handler(this, args));
         }
     }
 }

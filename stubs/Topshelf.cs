@@ -16,17 +16,12 @@ namespace Topshelf
     {
         /// <summary>
         /// Applies the configuration, starts the service and blocks until Ctrl+C or SIGTERM, then
-        /// stops it. A start or stop that throws is printed and answers Failed.
+        /// stops it. A start that throws is printed and answers Failed.
         /// </summary>
         public static TopshelfExitCode Run(Action<HostConfigurator> configure)
         {
             var host = new HostConfigurator();
             configure(host);
-            if (host.Runner == null)
-            {
-                Console.Error.WriteLine("No service was configured.");
-                return TopshelfExitCode.Failed;
-            }
             Console.WriteLine($"Service: {host.ServiceName} ({host.DisplayName})");
             return host.Runner.Run();
         }
@@ -36,13 +31,10 @@ namespace Topshelf
     {
         internal string ServiceName { get; private set; }
         internal string DisplayName { get; private set; }
-        internal string Description { get; private set; }
-        internal bool LocalSystem { get; private set; }
         internal IServiceRunner Runner { get; private set; }
 
         public void RunAsLocalSystem()
         {
-            LocalSystem = true;
         }
 
         public void SetServiceName(string name)
@@ -57,7 +49,6 @@ namespace Topshelf
 
         public void SetDescription(string description)
         {
-            Description = description;
         }
 
         public void Service<T>(Action<ServiceConfigurator<T>> configure) where T : class
@@ -99,7 +90,7 @@ namespace Topshelf
             T service;
             try
             {
-                service = factory != null ? factory() : Activator.CreateInstance<T>();
+                service = factory();
                 started?.Invoke(service);
             }
             catch (Exception e)
@@ -117,34 +108,19 @@ namespace Topshelf
                     stop.Set();
                 };
                 Console.CancelKeyPress += onCancel;
-                PosixSignalRegistration sigterm = null;
-                try
+                using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
                 {
-                    sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
-                    {
-                        context.Cancel = true;
-                        stop.Set();
-                    });
-                }
-                catch (PlatformNotSupportedException)
+                    context.Cancel = true;
+                    stop.Set();
+                }))
                 {
-                    // Only Ctrl+C stops the service here.
+                    stop.Wait();
                 }
-                stop.Wait();
                 Console.CancelKeyPress -= onCancel;
-                sigterm?.Dispose();
             }
 
             Console.WriteLine("Stopping.");
-            try
-            {
-                stopped?.Invoke(service);
-            }
-            catch (Exception e)
-            {
-                Console.Error.WriteLine("The service failed to stop: " + e);
-                return TopshelfExitCode.Failed;
-            }
+            stopped?.Invoke(service);
             return TopshelfExitCode.Ok;
         }
     }
