@@ -57,8 +57,8 @@ namespace ProcessorTaolifeSync
 
         /// <summary>
         /// IsOrderRefunded scans every received refund page by page until the order's Tid is found.
-        /// It returns false only after the last page. On an API error the same page is requested
-        /// again with no limit.
+        /// It returns false only after the last page. An API error throws with the marketplace's
+        /// message.
         /// </summary>
         public bool IsOrderRefunded(long orderId)
         {
@@ -88,6 +88,10 @@ namespace ProcessorTaolifeSync
                     {
                         return false;
                     }
+                }
+                else
+                {
+                    throw new Exception(queryresponse.ErrMsg);
                 }
             }
         }
@@ -131,63 +135,73 @@ namespace ProcessorTaolifeSync
                 //追加log内容 
                 sw = File.AppendText(logFile);
             }
-            sw.WriteLine("========开始========");
-            foreach (String st in Statuss)
+            try
             {
-                long pageNo = 1;
-                bool isOver = false;
-                var client = env.Client;
-                while (!isOver)
+                sw.WriteLine("========开始========");
+                foreach (String st in Statuss)
                 {
-                    RefundsReceiveGetRequest query = new RefundsReceiveGetRequest();
-                    query.Fields = "refund_id, tid, title, buyer_nick, seller_nick, total_fee, status, created, refund_fee, oid, good_status, company_name, sid, payment, reason, desc, has_good_return, modified, order_status,refund_phase";
-                    query.Status = st;
-                    query.UseHasNext = true;
-                    query.PageSize = 100;
-                    query.PageNo = pageNo;
-                    RefundsReceiveGetResponse queryresponse = client.Execute(query, Env.SessionKey);
-                    if (!queryresponse.IsError)
+                    long pageNo = 1;
+                    bool isOver = false;
+                    var client = env.Client;
+                    while (!isOver)
                     {
-                        foreach (var refund in queryresponse.Refunds)
+                        RefundsReceiveGetRequest query = new RefundsReceiveGetRequest();
+                        query.Fields = "refund_id, tid, title, buyer_nick, seller_nick, total_fee, status, created, refund_fee, oid, good_status, company_name, sid, payment, reason, desc, has_good_return, modified, order_status,refund_phase";
+                        query.Status = st;
+                        query.UseHasNext = true;
+                        query.PageSize = 100;
+                        query.PageNo = pageNo;
+                        RefundsReceiveGetResponse queryresponse = client.Execute(query, Env.SessionKey);
+                        if (!queryresponse.IsError)
                         {
-                            var order = serviceRepository.First(r => r.OrderCode == refund.Tid.ToString());
-                            if (order != null)
+                            foreach (var refund in queryresponse.Refunds)
                             {
-                                // Only orders created today are reported, appended to a per-day
-                                // file under the log folder.
-                                if (order.CreateTime.Date == DateTime.Today)
+                                var order = serviceRepository.First(r => r.OrderCode == refund.Tid.ToString());
+                                if (order != null)
                                 {
-                                    if (!ignores.Contains(long.Parse(order.OrderCode)))
+                                    // Only orders created today are reported, appended to a per-day
+                                    // file under the log folder.
+                                    if (order.CreateTime.Date == DateTime.Today)
                                     {
-                                        sw.WriteLine(string.Format("退款申请：订单编号：{0} - 退款状态：{1} - 服务时间：{2} - 下单时间：{3}",
-                                        refund.Tid,statuss[refund.Status],
-                                        order.ServiceStartAt,order.CreateTime));
-                                    }
+                                        if (!ignores.Contains(long.Parse(order.OrderCode)))
+                                        {
+                                            sw.WriteLine(string.Format("退款申请：订单编号：{0} - 退款状态：{1} - 服务时间：{2} - 下单时间：{3}",
+                                            refund.Tid,statuss[refund.Status],
+                                            order.ServiceStartAt,order.CreateTime));
+                                        }
                                     
+                                    }
                                 }
                             }
-                        }
-                        if (queryresponse.HasNext)
-                        {
-                            pageNo++;
+                            if (queryresponse.HasNext)
+                            {
+                                pageNo++;
+                            }
+                            else
+                            {
+                                isOver = true;
+                            }
                         }
                         else
                         {
-                            isOver = true;
+                            throw new Exception(queryresponse.ErrMsg);
                         }
                     }
                 }
+                sw.WriteLine("========完成========");
             }
-            sw.WriteLine("========完成========");
-            sw.Close();
+            finally
+            {
+                sw.Close();
+            }
         }
         // 是否成功更改了淘宝的订单状态
         public bool IsChangeTaolifeStatusError(long status,long orderId,object attribute)
         {
             string failReason = string.Empty;
-            // rsp starts as an empty response, so an exception before Execute returns that
-            // response's IsError.
-            LocalOrderSellerresponseResponse rsp = new LocalOrderSellerresponseResponse();
+            // rsp stays null when an exception comes before Execute returns, and that counts as
+            // an error.
+            LocalOrderSellerresponseResponse rsp = null;
             try
             {
                 var request = new LocalOrderSellerresponseRequest();
@@ -231,7 +245,7 @@ namespace ProcessorTaolifeSync
                 LogUpdateTime = DateTime.Now
             };
             taolifeExceptionLogRepository.Add(taolifeExceptionLog);
-            return rsp.IsError;
+            return rsp == null || rsp.IsError;
         }
 
         // 去淘宝接口刷新订单状态
@@ -290,10 +304,9 @@ namespace ProcessorTaolifeSync
         // 获取退款
         internal void GetRefunds(string status= "WAIT_SELLER_AGREE") {
             // Refunds are paged recursively, and the collected jobs are then enqueued as one batch
-            // per kind. A batch is enqueued only when it holds more than one entry. A single
-            // collected entry stays in the list and is carried into the next pass.
+            // per kind. A batch is enqueued when it holds at least one entry.
             GetRefunds(1,status);
-            if (_closedRefund.Count() > 1)
+            if (_closedRefund.Count() > 0)
             {
                 HangfireBackgroundJobManager.Instance.Enqueue<TaolifeCloseRefundJob, TaolifeCloseRefundJobListArgs>(new TaolifeCloseRefundJobListArgs
                 {
@@ -301,7 +314,7 @@ namespace ProcessorTaolifeSync
                 });
                 _closedRefund.Clear();
             }
-            if (_refund.Count() > 1)
+            if (_refund.Count() > 0)
             {
                 HangfireBackgroundJobManager.Instance.Enqueue<TaolifeRefundJob, TaolifeRefundJobListArgs>(new TaolifeRefundJobListArgs
                 {
@@ -1073,7 +1086,7 @@ namespace ProcessorTaolifeSync
                                     // When no local marketplace order exists yet, the pay event is
                                     // parked in orderCache. The background loop then retries it
                                     // through PaidToPaid about every two minutes.
-                                    orderCache.Add(order.taobao_order_id);
+                                    lock (orderCache) orderCache.Add(order.taobao_order_id);
                                 }
 
 
@@ -1144,6 +1157,8 @@ namespace ProcessorTaolifeSync
                     catch (Exception e)
                     {
                         transaction.RollBack();
+                        if (!committed)
+                            subOrder = null;
                         LoggerHelper.Error(string.Format("订单{0}操作失败：{1}", order.taobao_order_id, e.Message), e);
                         TaolifeExceptionLog taolifeExceptionLog = new TaolifeExceptionLog
                         {
@@ -1161,8 +1176,8 @@ namespace ProcessorTaolifeSync
                 LoggerHelper.Info($"OrderProcess，已执行{failedTimes}次");
             } while (failedTimes <= 10 && hasError);
 
-            // subOrder is assigned as soon as a service order is built. So the SMS and pop-up are
-            // sent even if a later step rolled back or retries were exhausted.
+            // subOrder is assigned as soon as a service order is built and cleared when that
+            // attempt rolls back, so the SMS and pop-up are sent only for a committed order.
             if (subOrder != null)
             {
                 try
@@ -1307,7 +1322,8 @@ WHERE   Code IN ( SELECT DISTINCT
                             {
                                 // A copy is iterated so that entries can be removed from the
                                 // shared static orderCache inside the loop.
-                                var orders = Timer.orderCache.ToList();
+                                List<long> orders;
+                                lock (Timer.orderCache) orders = Timer.orderCache.ToList();
                                 if (orders != null && orders.Count > 0)
                                 {
                                     foreach (var order in orders)
@@ -1317,7 +1333,7 @@ WHERE   Code IN ( SELECT DISTINCT
                                         // rejection, so failed ones are retried on the next pass.
                                         if (this.PaidToPaid(order))
                                         {
-                                            Timer.orderCache.Remove(order);
+                                            lock (Timer.orderCache) Timer.orderCache.Remove(order);
                                         }
                                     }
                                 }
@@ -1338,8 +1354,15 @@ WHERE   Code IN ( SELECT DISTINCT
                             unixLogger2 = 0;
                             //// 退款
                             WebApiCommon.LoggerHelper.Monitor("###查询退款列表开始###");
-                            this.GetRefunds("WAIT_SELLER_AGREE");
-                            this.GetRefunds("CLOSED");
+                            try
+                            {
+                                this.GetRefunds("WAIT_SELLER_AGREE");
+                                this.GetRefunds("CLOSED");
+                            }
+                            catch (Exception ex)
+                            {
+                                WebApiCommon.LoggerHelper.Monitor("###查询退款列表失败###" + ex.Message);
+                            }
                             WebApiCommon.LoggerHelper.Monitor("###查询退款列表结束###");
 
                         }
@@ -1765,9 +1788,10 @@ WHERE   Code IN ( SELECT DISTINCT
         #region PaidToPaid
         /// <summary>
         /// PaidToPaid recreates, settles and accepts a paid order whose marketplace record arrived
-        /// late. It mirrors the pay branch of OrderProcess. It returns true after a commit,
-        /// including when the order was auto-rejected or when no local marketplace order was found.
-        /// It returns false on any exception or on a failed rejection.
+        /// late. It mirrors the pay branch of OrderProcess. It returns true after a commit that
+        /// built the order, and when the order was auto-rejected, cancelled or already has a service
+        /// order. It returns false on any exception, on a failed rejection, or while no local
+        /// marketplace order exists.
         /// </summary>
         private bool PaidToPaid(long orderId)
         {
@@ -1787,10 +1811,21 @@ WHERE   Code IN ( SELECT DISTINCT
                 try
                 {
                     bool has_pushToWorkers = false;
+                    PushToWorkersJobArgs pushToWorkersJobArgs = null;
 
                     TaolifeOrder torder = taoLifeOrderRepository.First(r => r.taobao_order_id == orderId);
                     if (torder != null)
                     {
+                        if (torder.order_action_type == 7 || torder.order_action_type == 8 || torder.order_action_type == 10 || torder.order_action_type == 11)
+                        {
+                            LoggerHelper.Monitor("此订单已取消！OrderCode：" + orderId);
+                            return true;
+                        }
+                        if (Ioc.Kernel.Get<IServiceOrderRepository>(unitOfWorkArg).Count(o => o.OrderCode == orderId.ToString()) > 0)
+                        {
+                            LoggerHelper.Monitor("==系统中已经存在此订单！OrderCode：" + orderId);
+                            return true;
+                        }
                         var code = torder.create_order_params.city_id.Substring(0, 4);
                         Agent validAgent = agentRepository.All.FirstOrDefault(o => o.Address.Code.ToString().Length >= 4 &&
                                 o.Address.Code.ToString().Contains(code) && !o.IsDelete);
@@ -1831,10 +1866,10 @@ WHERE   Code IN ( SELECT DISTINCT
                         }
                         #endregion
                         decimal payFee = (decimal)torder.create_order_params.after_promotion_order_price / 100;
-                        // This lookup has no platform-client fallback. If the phone is unknown,
-                        // talleriaClient is null, and talleriaClient.Logon below throws, which rolls
-                        // the whole attempt back.
-                        DomainModel.Aggregate.Client talleriaClient = clientRepository.First(r => r.PhoneNumber == torder.create_order_params.phone, x=>x.Logon);
+                        // If the phone is unknown, the order is attached to the platform client
+                        // found by its fixed phone number.
+                        DomainModel.Aggregate.Client talleriaClient = clientRepository.First(r => r.PhoneNumber == torder.create_order_params.phone, x=>x.Logon)
+                            ?? clientRepository.First(r => r.PhoneNumber == "4000000000", x => x.Logon);
 
                         subOrder = orderFactory.CreateServiceOrder(
                             paidAmount: payFee,
@@ -2016,12 +2051,10 @@ WHERE   Code IN ( SELECT DISTINCT
                                 //推消息
                                 if (ret.IsSuccess)
                                 {
-                                    PushToWorkersJobArgs pushToWorkersJobArgs = new PushToWorkersJobArgs
+                                    pushToWorkersJobArgs = new PushToWorkersJobArgs
                                     {
                                         OrderId = subOrder?.Id
                                     };
-
-                                    HangfireBackgroundJobManager.Instance.Enqueue<PushToWorkersJob, PushToWorkersJobArgs>(pushToWorkersJobArgs);
 
                                     LoggerHelper.Monitor(subOrder.OrderCode + " 进入抢单池");
                                 }
@@ -2036,13 +2069,15 @@ WHERE   Code IN ( SELECT DISTINCT
 
                         #endregion 记录到已接单表
                     }
-                    // The commit is reached even when torder was null. flag is then true and the
-                    // id is dropped from orderCache without any work done.
+                    // The commit is reached even when torder was null. flag is then true, but with
+                    // no order built false is returned, so the id stays in orderCache.
                     transaction.Commit();
                     flag = true;
 
-                    // The address-update job is enqueued only after commit, so the job sees the
-                    // persisted order id.
+                    // The push and address-update jobs are enqueued only after commit, so the jobs
+                    // see the persisted order id.
+                    if (pushToWorkersJobArgs != null)
+                        HangfireBackgroundJobManager.Instance.Enqueue<PushToWorkersJob, PushToWorkersJobArgs>(pushToWorkersJobArgs);
                     if (has_pushToWorkers && subOrder != null)
                     {
                         OrderUpdateAddressJobArgs orderUpdateAddressJobArgs = new OrderUpdateAddressJobArgs
@@ -2060,8 +2095,9 @@ WHERE   Code IN ( SELECT DISTINCT
                 }
             }
             // subOrder is null when no order was built, as in rejection, missing records or early
-            // failure. Those paths skip the customer SMS and the pop-up.
-            if (subOrder == null)
+            // failure, and flag is false when the attempt rolled back. Those paths skip the
+            // customer SMS and the pop-up.
+            if (subOrder == null || !flag)
             {
                 return false;
             }
@@ -2379,8 +2415,8 @@ WHERE   Code IN ( SELECT DISTINCT
 
         private const string CACHE_KEY = "PAID_BUT_NO_CREATED";
         /// <summary>
-        /// Static state is shared across instances. It is read and written by the TMC handler and
-        /// the background loop without locking.
+        /// Static state is shared across instances. The TMC handler and the background loop lock
+        /// orderCache on each access; the other lists are used without locking.
         /// </summary>
         private static List<long> orderCache = new List<long>();
         private static List<long> taoorderidList = new List<long>();

@@ -162,9 +162,19 @@ namespace Top.Api
             return refunds;
         }
 
+        /// <summary>A refund file that cannot be read answers a service error.</summary>
         private static RefundsReceiveGetResponse ReceivedRefunds(RefundsReceiveGetRequest request, string folder)
         {
-            var matching = StoredRefunds(folder).Select(r => r.Key).Where(r =>
+            List<KeyValuePair<Refund, string>> stored;
+            try
+            {
+                stored = StoredRefunds(folder);
+            }
+            catch (JsonException e)
+            {
+                return Fail(new RefundsReceiveGetResponse(), "isp.remote-service-error", e.Message);
+            }
+            var matching = stored.Select(r => r.Key).Where(r =>
             {
                 if (!string.IsNullOrEmpty(request.Status) && r.Status != request.Status)
                 {

@@ -142,6 +142,54 @@ namespace ProcessorTaolifeSync.Tests
         }
 
         [Fact]
+        public void PaidToPaidServesAnUnknownBuyerByThePlatformClientAndSkipsServedOrCancelledOrders()
+        {
+            using (var world = new World())
+            {
+                world.SeedBackOffice();
+                // The buyer's phone is a login name already, so no client is registered for it.
+                world.Sql("INSERT INTO Users (UserId, Name, LoginName, RoleId) VALUES (4, '张三', '13900000001', 1)");
+                var timer = new Timer();
+                world.MarketplaceOrder(910012, World.OrderInfo(31));
+                world.MarketplaceOrder(910013, World.OrderInfo(31));
+                timer.SimulateOnMessageEvent(World.Message(910012, 1, DateTime.Now));
+                timer.SimulateOnMessageEvent(World.Message(910013, 1, DateTime.Now));
+                Call(timer, "OrderProcess", World.Message(910013, 7, DateTime.Now));
+
+                Assert.True((bool)Call(timer, "PaidToPaid", 910012L));
+                Assert.True((bool)Call(timer, "PaidToPaid", 910012L));
+                Assert.True((bool)Call(timer, "PaidToPaid", 910013L));
+
+                Assert.Equal(1, world.Count("ServiceOrders"));
+                Assert.Equal(1, world.Count("ServiceOrders", "OrderCode = '910012' AND Client_Id = (SELECT Id FROM Clients WHERE PhoneNumber = '4000000000')"));
+                Assert.Single(world.CallsLog.Split('\n'), l => l.Contains("LocalOrderSellerresponseRequest"));
+            }
+        }
+
+        [Fact]
+        public void PaidOrderThatRollsBackSendsNoSmsOrPopUp()
+        {
+            using (var world = new World())
+            {
+                world.SeedBackOffice();
+                var timer = new Timer();
+                world.MarketplaceOrder(910014, World.OrderInfo(31));
+                world.MarketplaceOrder(910015, World.OrderInfo(31));
+                timer.SimulateOnMessageEvent(World.Message(910014, 1, DateTime.Now));
+                timer.SimulateOnMessageEvent(World.Message(910015, 1, DateTime.Now));
+                // The database refuses every payment record, so each attempt rolls back.
+                world.Sql("CREATE TRIGGER RefusePayments BEFORE INSERT ON PaymentRecords BEGIN SELECT RAISE(ABORT, 'refused'); END;");
+
+                Call(timer, "OrderProcess", World.Message(910014, 2, DateTime.Now));
+                Assert.False((bool)Call(timer, "PaidToPaid", 910015L));
+
+                Assert.Equal(0, world.Count("ServiceOrders"));
+                Assert.Equal("", world.Read("outbox/sms.txt"));
+                Assert.Equal(0, world.Count("MessageNotifiys"));
+            }
+        }
+
+        [Fact]
         public void TwoHourOrderIsRefusedOutsideTheTwoHourCitiesAndServedInOne()
         {
             using (var world = new World())

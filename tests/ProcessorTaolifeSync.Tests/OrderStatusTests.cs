@@ -102,6 +102,10 @@ namespace ProcessorTaolifeSync.Tests
                 world.MarketplaceOrder(6502, World.OrderInfo(31));
                 Assert.False(timer.IsChangeTaolifeStatusError(4, 6502, null));
                 Assert.Equal(1, world.Count("TaolifeExceptionLogs", "TaoOrderId = 6502 AND Topic = 'IsChangeTaolifeStatusError' AND FailReason <> ''"));
+
+                // The call itself fails before the marketplace answers: an error.
+                File.WriteAllText("marketplace/orders/6503.json", "{");
+                Assert.True(timer.IsChangeTaolifeStatusError(4, 6503, null));
             }
         }
 

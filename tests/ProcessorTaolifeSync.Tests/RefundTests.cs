@@ -115,27 +115,19 @@ namespace ProcessorTaolifeSync.Tests
         }
 
         [Fact]
-        public void SameRefundTwiceIsQueuedOnceAndALoneEntryWaitsForTheNextPass()
+        public void SameRefundTwiceIsQueuedOnceAndALoneEntryRunsAtOnce()
         {
             using (var world = new World())
             {
                 World.StartJobServer();
                 ServiceOrder(world, 5501);
-                ServiceOrder(world, 5502);
-                // The marketplace lists the same refund twice: one entry, so no batch yet.
+                // The marketplace lists the same refund twice: one entry, a batch of its own.
                 world.MarketplaceRefund(Refund(5501, 95011), 95011);
                 world.MarketplaceRefund(Refund(5501, 95011), 95012);
-                var timer = new Timer();
-                timer.GetRefunds("WAIT_SELLER_AGREE");
+                new Timer().GetRefunds("WAIT_SELLER_AGREE");
+
                 Assert.Equal(1, world.Count("TaolifeRefundOrders"));
-
-                File.Delete("marketplace/refunds/95011.json");
-                File.Delete("marketplace/refunds/95012.json");
-                world.MarketplaceRefund(Refund(5502, 95021), 95021);
-                timer.GetRefunds("WAIT_SELLER_AGREE");
-
-                // The carried entry and the new one make the batch.
-                Assert.True(World.WaitFor(() => Forms(world, 5501) == "95011:50.0:0" && Forms(world, 5502) == "95021:50.0:0"));
+                Assert.True(World.WaitFor(() => Forms(world, 5501) == "95011:50.0:0"));
             }
         }
 
@@ -192,6 +184,33 @@ namespace ProcessorTaolifeSync.Tests
                     Assert.Equal(2, lines.Length - 2);
                     Assert.StartsWith("退款申请：订单编号：5801 - 退款状态：等待卖家同意退款 - 服务时间：", lines[1]);
                     Assert.StartsWith("退款申请：订单编号：5802 - 退款状态：退款完成 - ", lines[2]);
+                }
+                finally
+                {
+                    if (before == null) File.Delete(file);
+                    else File.WriteAllText(file, before);
+                }
+            }
+        }
+
+        [Fact]
+        public void RefundCallsThrowAMarketplaceErrorInsteadOfAskingAgain()
+        {
+            using (var world = new World())
+            {
+                // A refund file the marketplace cannot read: every refunds page answers an error.
+                File.WriteAllText("marketplace/refunds/99001.json", "{");
+                var timer = new Timer();
+                var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log", DateTime.Today.ToString("yyyyMMdd") + ".txt");
+                var before = File.Exists(file) ? File.ReadAllText(file) : null;
+                try
+                {
+                    foreach (var call in new Action[] { () => timer.IsOrderRefunded(5901), timer.OutputAllAlivedRefunds })
+                    {
+                        var run = Task.Run(call);
+                        Assert.Throws<AggregateException>(() => run.Wait(TimeSpan.FromSeconds(20)));
+                    }
+                    Assert.Equal(2, world.CallsLog.Split('\n').Count(l => l.Contains("\tERROR: ")));
                 }
                 finally
                 {
