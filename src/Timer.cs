@@ -635,7 +635,7 @@ namespace ProcessorTaolifeSync
                         var serviceOrderProcessor = Ioc.Kernel.Get<ServiceOrderProcessor>(unitOfWorkArg);
                         var logonProcessor = Ioc.Kernel.Get<LogonProcessor>(unitOfWorkArg);
                         var userRepository = Ioc.Kernel.Get<IUserRepository>(unitOfWorkArg);
-                        var IOrderSettlementProcessor = Ioc.Kernel.Get<IOrderSettlementProcessor>(unitOfWorkArg);
+                        var iOrderSettlementProcessor = Ioc.Kernel.Get<IOrderSettlementProcessor>(unitOfWorkArg);
                         IClientRepository clNg = Ioc.Kernel.Get<IClientRepository>(unitOfWorkArg);
                         LoggerHelper.Monitor(string.Format("订单{0}新的状态：{1}", order.taobao_order_id, order.order_action_type));
                         #region 超过十分钟还未接单
@@ -753,11 +753,11 @@ namespace ProcessorTaolifeSync
 
                                     #region 服务时长小于3小时，且该城市是2小时服务城市
 
-                                    var cities = this.refuse2hoursCities.ConvertAll<string>(o => o.ToString());
+                                    var cities = this.twoHourServiceCities.ConvertAll<string>(o => o.ToString());
                                     // duration arrives in minutes, so duration / 60f gives hours.
                                     // For example, 120 gives 2.0, which is under 3. The order is
                                     // rejected with action type 8 unless its 4-character city
-                                    // prefix is in refuse2hoursCities. Those are the cities loaded
+                                    // prefix is in twoHourServiceCities. Those are the cities loaded
                                     // at Start as serving 2-hour orders.
                                     if (torderX.create_order_params.duration / 60f < 3 && !cities.Contains(torderX.create_order_params.city_id.Substring(0, 4)))
                                     {
@@ -904,7 +904,7 @@ namespace ProcessorTaolifeSync
                                         PaymentRecordProcessor paymentRecordProcessor = Ioc.Kernel.Get<PaymentRecordProcessor>(unitOfWorkArg);
                                         paymentRecordProcessor.Create(paymentRecord);
                                         paymentRecordProcessor.IsSuccessEx(paymentRecord);
-                                        IOrderSettlementProcessor.SettleOrder(s);
+                                        iOrderSettlementProcessor.SettleOrder(s);
                                         try
                                         {
                                             var bookingtime2 = s.ServiceStartAt.HasValue ? s.ServiceStartAt.Value.ToString("MM月dd日HH:mm"): "";
@@ -971,7 +971,7 @@ namespace ProcessorTaolifeSync
                                         paymentRecordProcessor.Edit(paymentRecord);
                                         paymentRecordProcessor.IsSuccessEx(paymentRecord);
 
-                                        IOrderSettlementProcessor.SettleOrder(s);
+                                        iOrderSettlementProcessor.SettleOrder(s);
 
                                         try
                                         {
@@ -1258,7 +1258,7 @@ namespace ProcessorTaolifeSync
             {
                 // Start loads the 2-hour city list and the refund users first. Any failure here
                 // aborts the start before subscribing to TMC.
-                refuse2hoursCities = Ioc.Kernel.Get<TaoLifeQuoteQuery>().GetAllCodesWithServiceTime(2);
+                twoHourServiceCities = Ioc.Kernel.Get<TaoLifeQuoteQuery>().GetAllCodesWithServiceTime(2);
                 this.退款专员 = Ioc.Kernel.Get<IUserRepository>().First(r=>r.Name == "淘生活退款申请专员" &&r.RoleId == 17);
                 if(this.退款专员 == null)
                 {
@@ -1303,20 +1303,20 @@ WHERE   Code IN ( SELECT DISTINCT
                 Task.Factory.StartNew(() =>
                 {
 
-                    int unixLogger = int.MaxValue;
-                    // All four countdowns start at int.MaxValue, so on the first pass every
+                    int secondsSinceSchedulePush = int.MaxValue;
+                    // All four counters start at int.MaxValue, so on the first pass every
                     // periodic task runs at once. Each counter then resets to 0 and grows by one
                     // per one-second sleep. So order recovery runs about every 120 s, refunds
                     // every 300 s, and schedule push and missed-order resync every 600 s.
-                    int unixLogger2 = int.MaxValue;
-                    int unixSchadule = int.MaxValue;
-                    int unixResync = int.MaxValue;
+                    int secondsSinceRefundSync = int.MaxValue;
+                    int secondsSinceOrderRecovery = int.MaxValue;
+                    int secondsSinceResync = int.MaxValue;
 
                     var taolifeOrderRepository = Ioc.Kernel.Get<ITaolifeOrderRepository>();
                     while (!exitFlag)
                     {
 
-                        if (unixSchadule > 120)
+                        if (secondsSinceOrderRecovery > 120)
                         {
                             try
                             {
@@ -1344,14 +1344,14 @@ WHERE   Code IN ( SELECT DISTINCT
                             }
                             finally
                             {
-                                unixSchadule = 0;
+                                secondsSinceOrderRecovery = 0;
                             }
 
                         }
 
-                        if (unixLogger2 > 300)
+                        if (secondsSinceRefundSync > 300)
                         {
-                            unixLogger2 = 0;
+                            secondsSinceRefundSync = 0;
                             //// 退款
                             WebApiCommon.LoggerHelper.Monitor("###查询退款列表开始###");
                             try
@@ -1367,10 +1367,10 @@ WHERE   Code IN ( SELECT DISTINCT
 
                         }
 
-                        if (unixLogger > 600)
+                        if (secondsSinceSchedulePush > 600)
                         {
 
-                            unixLogger = 0;
+                            secondsSinceSchedulePush = 0;
                             WebApiCommon.LoggerHelper.Monitor("#同步服务时间开始#");
                             try
                             {
@@ -1427,7 +1427,7 @@ WHERE   Code IN ( SELECT DISTINCT
 
                         }
 
-                        if (unixResync > 600)
+                        if (secondsSinceResync > 600)
                         {
                             try
                             {
@@ -1478,14 +1478,14 @@ WHERE   Code IN ( SELECT DISTINCT
                             }
                             finally
                             {
-                                unixResync = 0;
+                                secondsSinceResync = 0;
                             }
                         }
 
-                        unixLogger++;
-                        unixLogger2++;
-                        unixSchadule++;
-                        unixResync++;
+                        secondsSinceSchedulePush++;
+                        secondsSinceRefundSync++;
+                        secondsSinceOrderRecovery++;
+                        secondsSinceResync++;
 
                         Thread.Sleep(1000);
                     }
@@ -1839,7 +1839,7 @@ WHERE   Code IN ( SELECT DISTINCT
 
                         #region 服务时长小于3小时，且该城市是2小时服务城市
 
-                        var cities = this.refuse2hoursCities.ConvertAll<string>(o => o.ToString());
+                        var cities = this.twoHourServiceCities.ConvertAll<string>(o => o.ToString());
                         if (torder.create_order_params.duration / 60f < 3 && !cities.Contains(torder.create_order_params.city_id.Substring(0, 4)))
                         {
                             // 执行拒单
@@ -2404,7 +2404,7 @@ WHERE   Code IN ( SELECT DISTINCT
             return ret;
         }
 
-        private List<int> refuse2hoursCities = new List<int>();
+        private List<int> twoHourServiceCities = new List<int>();
         private const string BITMAP_FULL =
                                         //d1d2d3d4d5d6d7d8d9d10d11d12d13d14d15d16d17d18d19d20d21d22d23d24d25d26d27d28d29d30d31d32d33d34d35d36d37d38d39d40d41d42d43d44d45d46d47d48
                                            "111111111111111111111111111111111111111111111111";

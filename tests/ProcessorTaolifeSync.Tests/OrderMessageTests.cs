@@ -196,7 +196,7 @@ namespace ProcessorTaolifeSync.Tests
             {
                 world.SeedBackOffice();
                 var timer = new Timer();
-                Field<List<int>>("refuse2hoursCities", timer).Add(3301);
+                Field<List<int>>("twoHourServiceCities", timer).Add(3301);
                 world.MarketplaceOrder(910006, World.OrderInfo(31));
                 world.MarketplaceOrder(910007, World.OrderInfo(31));
                 timer.SimulateOnMessageEvent(World.Message(910006, 1, DateTime.Now, 120, cityId: "310101"));
