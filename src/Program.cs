@@ -25,7 +25,7 @@ namespace ProcessorTaolifeSync
             JSON.Parameters.UseUTCDateTime = false;
 
             // Run blocks until the service stops.
-            var rest = HostFactory.Run(x =>
+            HostFactory.Run(x =>
             {
                 // The service runs under the LocalSystem account.
                 x.RunAsLocalSystem();

@@ -636,7 +636,6 @@ namespace ProcessorTaolifeSync
                         var logonProcessor = Ioc.Kernel.Get<LogonProcessor>(unitOfWorkArg);
                         var userRepository = Ioc.Kernel.Get<IUserRepository>(unitOfWorkArg);
                         var iOrderSettlementProcessor = Ioc.Kernel.Get<IOrderSettlementProcessor>(unitOfWorkArg);
-                        IClientRepository clNg = Ioc.Kernel.Get<IClientRepository>(unitOfWorkArg);
                         LoggerHelper.Monitor(string.Format("订单{0}新的状态：{1}", order.taobao_order_id, order.order_action_type));
                         #region 超过十分钟还未接单
                         //订单状态为待支付时间大于10分钟时，邮件通知客服
@@ -804,7 +803,7 @@ namespace ProcessorTaolifeSync
                                     // The client is looked up by the buyer's phone. If no client
                                     // matches, the order is attached to the platform client found
                                     // by its fixed phone number.
-                                    DomainModel.Aggregate.Client talleriaClient = clNg.First(r => r.PhoneNumber == torderX.create_order_params.phone) ?? platformClient;
+                                    DomainModel.Aggregate.Client talleriaClient = clientRepository.First(r => r.PhoneNumber == torderX.create_order_params.phone) ?? platformClient;
                                     
                                     s = orderFactory.CreateServiceOrder(
                                         paidAmount: payFee,
@@ -822,7 +821,7 @@ namespace ProcessorTaolifeSync
                                         serviceTime: DateTime.Parse(torderX.create_order_params.service_time),
                                         isCredit: false,
                                         remarks: torderX.create_order_params.remark,
-                                        duration: (float)(torderX.create_order_params.duration / 60f),
+                                        duration: torderX.create_order_params.duration / 60f,
                                         agent: agentx
                                     );
                                     subOrder = s;
@@ -942,7 +941,7 @@ namespace ProcessorTaolifeSync
 
                                         var payment = new Payment(PaymentModeEnum.微信支付, payFee, null, PaymentTargetEnum.订单, false)
                                         {
-                                            AmountPaid = Convert.ToDecimal(payFee),
+                                            AmountPaid = payFee,
                                             Startus = PaymentStatusEnum.Success,
                                             PaymentNumber = payCode
                                         };
@@ -1704,7 +1703,7 @@ WHERE   Code IN ( SELECT DISTINCT
                                 {
                                     biz_ids = new int[] { (int)cityCode },
                                     kind_id = 1,
-                                    service_id = (1).ToString()
+                                    service_id = "1"
                                 };
                                 req.ServicePoints = FastJSON.JSON.ToJSON(new ServicePoint[] { point }, new JSONParameters
                                 {
@@ -1887,7 +1886,7 @@ WHERE   Code IN ( SELECT DISTINCT
                             serviceTime: DateTime.Parse(torder.create_order_params.service_time),
                             isCredit: false,
                             remarks: torder.create_order_params.remark,
-                            duration: (float)(torder.create_order_params.duration / 60f),
+                            duration: torder.create_order_params.duration / 60f,
                             agent: validAgent
                         );
                         subOrder.SetOrderCode(torder.taobao_order_id.ToString());
@@ -1974,7 +1973,7 @@ WHERE   Code IN ( SELECT DISTINCT
 
                             var payment = new Payment(PaymentModeEnum.微信支付, payFee, null, PaymentTargetEnum.订单, false)
                             {
-                                AmountPaid = Convert.ToDecimal(payFee),
+                                AmountPaid = payFee,
                                 Startus = PaymentStatusEnum.Success,
                                 PaymentNumber = payCode
                             };
@@ -2137,8 +2136,7 @@ WHERE   Code IN ( SELECT DISTINCT
             {
                 LoggerHelper.Error($"弹窗消息打开失败", e);
             }
-            var endFlag = flag;
-            return endFlag;
+            return flag;
         }
         #endregion 
         #endregion
@@ -2160,8 +2158,7 @@ WHERE   Code IN ( SELECT DISTINCT
             // second "[" instead, giving "[]]".
             Geo.Remove(Geo.Length - 1, 1);
             Geo.Append("]]");
-            string result = Geo.ToString();
-            return result;
+            return Geo.ToString();
         }
         #endregion 
 
