@@ -736,7 +736,7 @@ namespace ProcessorTaolifeSync
                                     if (agentx == null)
                                     {
                                         //找平台账户
-                                        agentx = agentRepository.First(r => (int)r.Status == 99);
+                                        agentx = agentRepository.First(r => r.Status == AgentStatus.Platform);
                                     }
 
                                     if (torderX.order_action_type == 7 || torderX.order_action_type == 8 || torderX.order_action_type == 10 || torderX.order_action_type == 11)
@@ -1290,7 +1290,7 @@ WHERE   Code IN ( SELECT DISTINCT
                 // The handler is attached before Connect so that no message delivered right after
                 // connecting is missed. Stop detaches it before closing.
                 client.OnMessage += OnMessage;
-                client.Connect("ws://mc.api.taobao.com/");
+                client.Connect(Config.Tmc);
             }
             catch (Exception e)
             {
@@ -1511,7 +1511,7 @@ WHERE   Code IN ( SELECT DISTINCT
             try
             {
                 client.OnMessage += OnMessage;
-                client.Connect("ws://mc.api.taobao.com/");
+                client.Connect(Config.Tmc);
             }
             catch (Exception e)
             {
@@ -1832,7 +1832,7 @@ WHERE   Code IN ( SELECT DISTINCT
                         if (validAgent == null)
                         {
                             //找平台账户
-                            validAgent = agentRepository.First(r => (int)r.Status == 99);
+                            validAgent = agentRepository.First(r => r.Status == AgentStatus.Platform);
                         }
                         var orderFactory = Ioc.Kernel.Get<OrderFactory>(unitOfWorkArg);
 

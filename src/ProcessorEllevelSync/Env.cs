@@ -20,9 +20,8 @@ namespace ProcessorEllevelSync
 
         public static long ToUnixEpoch(System.DateTime time)
         {
-            // 621355968000000000 is the tick count of 1970-01-01 UTC; dividing by 10,000,000 ticks
-            // per second truncates, so 1.5 seconds past epoch gives 1.
-            return (time.ToUniversalTime().Ticks - 621355968000000000) / 10000000;
+            // Dividing by the ticks per second truncates, so 1.5 seconds past epoch gives 1.
+            return (time.ToUniversalTime().Ticks - System.DateTime.UnixEpoch.Ticks) / System.TimeSpan.TicksPerSecond;
         }
     }
 }
