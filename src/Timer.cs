@@ -251,11 +251,11 @@ namespace ProcessorTaolifeSync
         // 去淘宝接口刷新订单状态
         public bool RefreshOrderStatus(long orderId, out long prevStatus, out long newStatus)
         {
-            var c = new LocalOrderInfoRequest()
+            var request = new LocalOrderInfoRequest()
             {
                 MainOrderId = orderId
             };
-            var ret = env.Client.Execute(c, Env.SessionKey);
+            var ret = env.Client.Execute(request, Env.SessionKey);
             if (ret.IsError) {
                 throw new Exception();
             }
@@ -286,11 +286,11 @@ namespace ProcessorTaolifeSync
 
         public LocalOrderInfoResponse QueryOrderInfo(long orderId)
         {
-            var c = new LocalOrderInfoRequest()
+            var request = new LocalOrderInfoRequest()
             {
                 MainOrderId = orderId
             };
-            var ret = env.Client.Execute(c, Env.SessionKey);
+            var ret = env.Client.Execute(request, Env.SessionKey);
             return ret;
         }
 
@@ -1794,7 +1794,7 @@ WHERE   Code IN ( SELECT DISTINCT
         /// </summary>
         private bool PaidToPaid(long orderId)
         {
-            bool flag = false;
+            bool committed = false;
             var unitOfWork = Ioc.Kernel.Get<IUnitOfWork>();
             ServiceOrder subOrder = null;
             using (var transaction = unitOfWork.BeginTransaction())
@@ -2068,10 +2068,10 @@ WHERE   Code IN ( SELECT DISTINCT
 
                         #endregion 记录到已接单表
                     }
-                    // The commit is reached even when torder was null. flag is then true, but with
-                    // no order built false is returned, so the id stays in orderCache.
+                    // The commit is reached even when torder was null. committed is then true, but
+                    // with no order built false is returned, so the id stays in orderCache.
                     transaction.Commit();
-                    flag = true;
+                    committed = true;
 
                     // The push and address-update jobs are enqueued only after commit, so the jobs
                     // see the persisted order id.
@@ -2094,9 +2094,9 @@ WHERE   Code IN ( SELECT DISTINCT
                 }
             }
             // subOrder is null when no order was built, as in rejection, missing records or early
-            // failure, and flag is false when the attempt rolled back. Those paths skip the
+            // failure, and committed is false when the attempt rolled back. Those paths skip the
             // customer SMS and the pop-up.
-            if (subOrder == null || !flag)
+            if (subOrder == null || !committed)
             {
                 return false;
             }
@@ -2136,7 +2136,7 @@ WHERE   Code IN ( SELECT DISTINCT
             {
                 LoggerHelper.Error($"弹窗消息打开失败", e);
             }
-            return flag;
+            return committed;
         }
         #endregion 
         #endregion
@@ -2388,12 +2388,12 @@ WHERE   Code IN ( SELECT DISTINCT
         #endregion
         public Top.Api.Response.RefundGetResponse GetTaolifeOrderRefund(long RefundId)
         {
-            var c = new RefundGetRequest()
+            var request = new RefundGetRequest()
             {
                 RefundId = RefundId,
                 Fields = "refund_id, alipay_no, tid, oid, buyer_nick, seller_nick, total_fee, status, created, refund_fee, good_status, has_good_return, payment, reason, desc, num_iid, title, price, num, good_return_time, company_name, sid, address, shipping_type, refund_remind_timeout, refund_phase, refund_version, operation_contraint, attribute, outer_id, sku"
             };
-            var ret = env.Client.Execute(c, Env.SessionKey);
+            var ret = env.Client.Execute(request, Env.SessionKey);
             if (ret.IsError)
             {
                 throw new Exception(ret.ErrMsg);
